@@ -12,6 +12,8 @@ namespace Start
     /// </summary>
     public partial class App : Application
     {
+        private Mutex? _mutex;
+
         protected override void OnStartup(StartupEventArgs e)
         {
             bool createdNew;

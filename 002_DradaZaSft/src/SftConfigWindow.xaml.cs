@@ -15,11 +15,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using DradaZa.DradaZaLib;
-using DradaZa.DradaZaLib.BluetoothDongle;
+using static DradaZa.DradaZaLib.BluetoothDongle;
 using Timer = System.Timers.Timer;
 using Gma.System.MouseKeyHook;
 using System.Windows.Forms;
 using GregsStack.InputSimulatorStandard;
+using GregsStack.InputSimulatorStandard.Native;
 using static DradaZa.DradaZaLib.SolrivioWindowWrapper;
 using System.Windows.Interop;
 using System.Windows.Threading;
@@ -1003,7 +1004,7 @@ namespace DradaZa.Sft
                         viewModel.DeviceComboBoxItems[i].DeviceName = report.deviceName;
                         if (report.manufacturerData.Length > 0)
                         {
-                            viewModel.DeviceComboBoxItems[i].ButtonPressed = report.manufacturerData[1];
+                            viewModel.DeviceComboBoxItems[i].ButtonPressed = report.manufacturerData[0];
                         }
                         viewModel.DeviceComboBoxItems[i].LastUpdated = DateTime.Now;
                         alreadyExists = true;
@@ -1167,6 +1168,53 @@ namespace DradaZa.Sft
             LinkEnableButton.Content = "Disable";
             LinkStackPanel.Visibility = Visibility.Visible;
             Topmost = true;
+        }
+
+        /// <summary>
+        /// The group size only applies to Zig Zag, the third output format.
+        /// </summary>
+        private void UpdateOutputFormat()
+        {
+            GroupSizeStackPanel.Visibility = LinkOutputFormatComboBox.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Types the values, without their units and with Tab between them, into the program that
+        /// has focus, then the output format's key: Enter; Tab; or for Zig Zag Tab, except Enter
+        /// after every LinkGroupSize-th reading.
+        /// </summary>
+        private void TypeMeasurement(Measurement[] measurements)
+        {
+            for (int i = 0; i < measurements.Length; i++)
+            {
+                if (i > 0)
+                {
+                    keyboardSimulator.Keyboard.KeyPress(VirtualKeyCode.TAB);
+                }
+                keyboardSimulator.Keyboard.TextEntry(measurements[i].Value);
+            }
+
+            switch (LinkOutputFormatComboBox.SelectedIndex)
+            {
+                case 0:
+                    keyboardSimulator.Keyboard.KeyPress(VirtualKeyCode.RETURN);
+                    break;
+                case 1:
+                    keyboardSimulator.Keyboard.KeyPress(VirtualKeyCode.TAB);
+                    break;
+                case 2:
+                    zigZagCount++;
+                    if (zigZagCount >= sftSettings.LinkGroupSize)
+                    {
+                        zigZagCount = 0;
+                        keyboardSimulator.Keyboard.KeyPress(VirtualKeyCode.RETURN);
+                    }
+                    else
+                    {
+                        keyboardSimulator.Keyboard.KeyPress(VirtualKeyCode.TAB);
+                    }
+                    break;
+            }
         }
 
         private void LinkEnableButton_Click(object sender, RoutedEventArgs e)

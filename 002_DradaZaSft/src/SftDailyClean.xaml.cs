@@ -5,7 +5,7 @@ using System.Runtime.Versioning;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using DradaZa.DradaZaLib.BluetoothDongle;
+using static DradaZa.DradaZaLib.BluetoothDongle;
 
 namespace DradaZa.Sft
 {

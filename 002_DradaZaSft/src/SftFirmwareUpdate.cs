@@ -1,3 +1,5 @@
+using System.Net.Http;
+using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using DradaZa.DradaZaLib;
@@ -31,6 +33,18 @@ namespace DradaZa.Sft
                 this.size = size;
                 this.description = description;
                 this.md5 = md5;
+            }
+
+            /// <summary>
+            /// Downloads the package from url, taken relative to the list's address when it is not
+            /// absolute. Returns its bytes when their MD5 matches md5, and null when it does not.
+            /// </summary>
+            internal byte[]? Download(HttpClient client, Uri listUri)
+            {
+                uri = new Uri(listUri, url);
+                byte[] data = client.GetByteArrayAsync(uri).Result;
+                string hash = Convert.ToHexString(MD5.HashData(data));
+                return string.Equals(hash, md5, StringComparison.OrdinalIgnoreCase) ? data : null;
             }
         }
     }

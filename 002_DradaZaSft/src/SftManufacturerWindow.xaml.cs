@@ -5,7 +5,7 @@ using System.Management;
 using System.Threading;
 using System.Runtime.Versioning;
 using System.Timers;
-using DradaZa.DradaZaLib.BluetoothDongle;
+using static DradaZa.DradaZaLib.BluetoothDongle;
 
 
 namespace DradaZa.Sft
@@ -318,6 +318,42 @@ namespace DradaZa.Sft
             // It is queued on the dispatcher, so it runs on the UI thread even when reached from
             // the device's connection event.
             CalibrationPointComboBox.Dispatcher.BeginInvoke(new Action(LoadSelectedCalibrationPoint));
+        }
+
+        /// <summary>
+        /// Asks the device for the chosen point. The reply handlers fill Reference and Count.
+        /// </summary>
+        private void LoadSelectedCalibrationPoint()
+        {
+            switch (CalibrationPointComboBox.SelectedIndex)
+            {
+                case 0:
+                    sftDevice.ReadCalibrationPointOne();
+                    break;
+                case 1:
+                    sftDevice.ReadCalibrationPointTwo();
+                    break;
+                case 2:
+                    sftDevice.ReadCalibrationPointThree();
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Writes the chosen point as "reference|count", the count being the last test's raw value
+        /// that CountLabel shows while calibrating, then reads it back.
+        /// </summary>
+        private void SaveCalibrationPointButton_Click(object sender, RoutedEventArgs e)
+        {
+            string[] commands = { COMMAND_WRITE_CALIBRATION_POINT_ONE, COMMAND_WRITE_CALIBRATION_POINT_TWO, COMMAND_WRITE_CALIBRATION_POINT_THREE };
+            if (CalibrationPointComboBox.SelectedIndex < 0)
+            {
+                MessageBox.Show("Select calibration point");
+                return;
+            }
+            string reference = ReferenceDecimalUpDown.Value?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "";
+            sftDevice.SendGenericCommand(commands[CalibrationPointComboBox.SelectedIndex] + reference + "|" + CountLabel.Content);
+            LoadCalibrationPointData();
         }
 
         private void CalibrationPointComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
