@@ -74,6 +74,12 @@ namespace DradaZaSft.Tests
         }
 
         [Fact]
+        public void TheAdapterIsGivenTheAddressInTheByteOrderItReports()
+        {
+            Assert.Equal(MAC_BYTES, Util.StringToReverseByteArray(MAC));
+        }
+
+        [Fact]
         public void RepliesAreJoinedAcrossNotificationsSplitIntoFieldsAndFilteredByDevice()
         {
             Notify("dn,Bench 1");
