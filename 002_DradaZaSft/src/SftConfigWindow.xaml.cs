@@ -794,9 +794,9 @@ namespace DradaZa.Sft
                 case SftDevice.Response.Password:
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(delegate ()
                     {
-                        // Only one manufacturer window exists at a time. SftAdminWindow_Closed
-                        // clears the reference.
-                        if (sftManufacturerWindow == null)
+                        // Only one manufacturer window exists at a time, and only for a right
+                        // password. SftAdminWindow_Closed clears the reference.
+                        if (sftManufacturerWindow == null && sftDevice.GetPasswordResult() == "1")
                         {
                             sftManufacturerWindow = new SftManufacturerWindow(sftDevice, this);
                             sftManufacturerWindow.Closed += SftAdminWindow_Closed;

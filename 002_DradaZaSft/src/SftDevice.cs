@@ -972,7 +972,7 @@ public class SftDevice
     {
         bool result = bluetoothDongle.SendString(deviceMacAddress,
             COMMAND_READ_CALIBRATION_POINT_THREE + COMMAND_END);
-        solrivioLog.WriteLine("Reading Calibration Point 2: " + result);
+        solrivioLog.WriteLine("Reading Calibration Point 3: " + result);
     }
 
     public void ReadLicenseKey()
