@@ -713,6 +713,7 @@ namespace DradaZa.Sft
                                     sftDailyClean = new SftDailyClean(sftDevice);
                                     sftDailyClean.Owner = this;
                                     sftDailyClean.ShowDialog();
+                                    sftDailyClean = null;
                                     if (sftDevice.GetConnectionState() == ConnectionState.Connected)
                                     {
                                         sftDevice.ReadCheckDate();

@@ -1137,6 +1137,7 @@ public class SftDevice
         if (deviceMacAddress != null)
         {
             bluetoothDongle.Disconnect(deviceMacAddress);
+            BluetoothDongle_OnConnectionStateChanged(deviceMacAddress, deviceName, BluetoothDongle.ConnectionState.Disconnected);
             deviceMacAddress = null;
             this.deviceName = null;
         }

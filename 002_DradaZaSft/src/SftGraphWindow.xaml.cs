@@ -241,19 +241,19 @@ namespace DradaZa.Sft
             switch (eventType)
             {
                 // Replies carry the reference g in response[0] and the raw count in response[1].
-                // float.Parse follows the current culture and throws on a reply that is not a
-                // number.
+                // The device writes a decimal point whatever the culture, so the invariant culture
+                // reads it. A reply that is not a number throws.
                 case SftDevice.Response.CalibrationPointOne:
-                    this.calibrationPointOneReference = float.Parse(response[0]);
-                    this.calibrationPointOneRaw = float.Parse(response[1]);
+                    this.calibrationPointOneReference = float.Parse(response[0], System.Globalization.CultureInfo.InvariantCulture);
+                    this.calibrationPointOneRaw = float.Parse(response[1], System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case SftDevice.Response.CalibrationPointTwo:
-                    this.calibrationPointTwoReference = float.Parse(response[0]);
-                    this.calibrationPointTwoRaw = float.Parse(response[1]);
+                    this.calibrationPointTwoReference = float.Parse(response[0], System.Globalization.CultureInfo.InvariantCulture);
+                    this.calibrationPointTwoRaw = float.Parse(response[1], System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case SftDevice.Response.CalibrationPointThree:
-                    this.calibrationPointThreeReference = float.Parse(response[0]);
-                    this.calibrationPointThreeRaw = float.Parse(response[1]);
+                    this.calibrationPointThreeReference = float.Parse(response[0], System.Globalization.CultureInfo.InvariantCulture);
+                    this.calibrationPointThreeRaw = float.Parse(response[1], System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 default:
                     break;
@@ -392,7 +392,7 @@ namespace DradaZa.Sft
                     saveFileDialog.Filter = "csv|*.csv";
                     if (saveFileDialog.ShowDialog() == true)
                     {
-                        StreamWriter sw = new StreamWriter(File.Create(saveFileDialog.FileName));
+                        using StreamWriter sw = new StreamWriter(File.Create(saveFileDialog.FileName));
 
                         if(this.GForceRadioButton.IsChecked == true)
                         {
@@ -400,7 +400,7 @@ namespace DradaZa.Sft
                         }
                         else
                         {
-                            sw.Write("ms, ADC Count\n");
+                            sw.Write("sample, ADC Count\n");
                         }
                         // The CSV is written from the chart points, so it holds whichever unit is
                         // on screen. In g mode x gets six decimals and y one.
@@ -408,20 +408,20 @@ namespace DradaZa.Sft
                         {
                             if (this.GForceRadioButton.IsChecked == true)
                             {
-                                sw.Write(datapoint.XValue.ToString("F6"));
+                                sw.Write(datapoint.XValue.ToString("F6", System.Globalization.CultureInfo.InvariantCulture));
                             }
                             else
                             {
-                                sw.Write(datapoint.XValue.ToString());
+                                sw.Write(datapoint.XValue.ToString(System.Globalization.CultureInfo.InvariantCulture));
                             }
                             sw.Write(",");
                             if (this.GForceRadioButton.IsChecked == true)
                             {
-                                sw.Write(datapoint.YValues[0].ToString("F1"));
+                                sw.Write(datapoint.YValues[0].ToString("F1", System.Globalization.CultureInfo.InvariantCulture));
                             }
                             else
                             {
-                                sw.Write(datapoint.YValues[0].ToString());
+                                sw.Write(datapoint.YValues[0].ToString(System.Globalization.CultureInfo.InvariantCulture));
                             }
                             sw.Write("\n");
                         }
@@ -485,7 +485,7 @@ namespace DradaZa.Sft
                         fileName += "_";
                     }
                     var msg = err.Split(new String[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[1];
-                    fileName += "_" + msg;
+                    fileName += msg;
                 }
             }
 

@@ -137,9 +137,9 @@ namespace DradaZa.Sft
                         // The value shown is (32767 - raw) / gain. For example, raw 30000 gives
                         // 2767 / 279.05225 ≈ 9.916, and raw 32767 gives 0.
                         float accelGain = 279.05225f;
-                        // float.Parse uses the current culture and throws on text it can't read.
-                        // The exception surfaces in the dispatcher callback, not in this handler.
-                        float adcOffset = float.Parse(response[0]);
+                        // The device's decimal point is read under the invariant culture. Text
+                        // that is no number throws in the dispatcher callback, not in this handler.
+                        float adcOffset = float.Parse(response[0], System.Globalization.CultureInfo.InvariantCulture);
                         adcOffset = 32767 - adcOffset;
                         adcOffset = (float)(adcOffset/accelGain);
 
@@ -179,21 +179,21 @@ namespace DradaZa.Sft
                     {
                         // For every calibration point, field 0 is the reference value and field 1
                         // is the stored count. All three points share the same controls.
-                        ReferenceDecimalUpDown.Value = decimal.Parse(response[0]);
+                        ReferenceDecimalUpDown.Value = decimal.Parse(response[0], System.Globalization.CultureInfo.InvariantCulture);
                         CountLabel.Content = response[1];
                     });
                     break;
                 case SftDevice.Response.CalibrationPointTwo:
                     this.Dispatcher.BeginInvoke(() =>
                     {
-                        ReferenceDecimalUpDown.Value = decimal.Parse(response[0]);
+                        ReferenceDecimalUpDown.Value = decimal.Parse(response[0], System.Globalization.CultureInfo.InvariantCulture);
                         CountLabel.Content = response[1];
                     });
                     break;
                 case SftDevice.Response.CalibrationPointThree:
                     this.Dispatcher.BeginInvoke(() =>
                     {
-                        ReferenceDecimalUpDown.Value = decimal.Parse(response[0]);
+                        ReferenceDecimalUpDown.Value = decimal.Parse(response[0], System.Globalization.CultureInfo.InvariantCulture);
                         CountLabel.Content = response[1];
                     });
                     break;
@@ -269,7 +269,7 @@ namespace DradaZa.Sft
             if (UpdateCalibrationDateDatePicker.SelectedDate.HasValue)
             {
                 var selectedDate = UpdateCalibrationDateDatePicker.SelectedDate.Value;
-                var formattedDate = selectedDate.ToString("dd/MM/yy");
+                var formattedDate = selectedDate.ToString("dd/MM/yy", System.Globalization.CultureInfo.InvariantCulture);
                 sftDevice.SendGenericCommand(COMMAND_WRITE_CALIBRATION_DATE + formattedDate);
                 sftDevice.ReadCalibrationDate();
             }

@@ -24,7 +24,7 @@ namespace DradaZa.Sft
             SftSettings sftSettings = SftSettings.Default;
             // The serial number is escaped so spaces or "&" cannot break the mailto query.
             // UseShellExecute is required on .NET for the URI to open in the default mail handler.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(HttpUtility.HtmlAttributeEncode(string.Format("mailto:support@sample-devices.example?subject={0}&body={1}", Uri.EscapeDataString("SFT: " + sftSettings.PreviousDeviceSerialNumber), Uri.EscapeDataString("")))) { UseShellExecute = true });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(string.Format("mailto:support@sample-devices.example?subject={0}&body={1}", Uri.EscapeDataString("SFT: " + sftSettings.PreviousDeviceSerialNumber), Uri.EscapeDataString(""))) { UseShellExecute = true });
         }
     }
 }

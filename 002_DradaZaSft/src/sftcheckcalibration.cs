@@ -251,9 +251,9 @@ namespace DradaZa.Sft
                     var popup = SolrivioMessageBox.Show(new SolrivioWindowWrapper(new WindowInteropHelper(this).Handle), "Calibration check passed", "Passed");
                     if (popup == System.Windows.Forms.DialogResult.OK)
                     {
-                        // Day, month and two-digit year. In a custom format, "/" is replaced by
-                        // the current culture's date separator.
-                        string dateStamp = DateTime.Now.ToString("dd/MM/yy");
+                        // Day, month and two-digit year, with slashes under the invariant culture,
+                        // as the config window reads it back.
+                        string dateStamp = DateTime.Now.ToString("dd/MM/yy", System.Globalization.CultureInfo.InvariantCulture);
                         sftDevice.WriteCheckDate(dateStamp);
                         closeFlag = true;
                         this.Close();

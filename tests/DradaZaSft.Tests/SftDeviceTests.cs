@@ -149,6 +149,8 @@ namespace DradaZaSft.Tests
         [Fact]
         public void PasswordIsKeptAndARemotePowerOffDropsTheConnection()
         {
+            List<ConnectionState> states = new();
+            sftDevice.ConnectionStateChanged += states.Add;
             Notify("PASS,1\r\n");
             Assert.Equal(SftDevice.Response.Password, responses.Single().Type);
             Assert.Equal("1", sftDevice.GetPasswordResult());
@@ -156,6 +158,8 @@ namespace DradaZaSft.Tests
             Notify("EVENT:DEVICE REMOTELY DISCONNECTED\r\n");
             AssertResponse(1, SftDevice.Response.EventDeviceRemotelyDisconnected, "DEVICE REMOTELY DISCONNECTED");
             Assert.Null(sftDevice.GetMacAddress());
+            Assert.Equal(ConnectionState.Disconnected, sftDevice.GetConnectionState());
+            Assert.Equal(ConnectionState.Disconnected, states.Single());
             Notify("dn,Bench 1\r\n");
             Assert.Equal(2, responses.Count);
         }

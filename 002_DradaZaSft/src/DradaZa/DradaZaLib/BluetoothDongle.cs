@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Management;
@@ -223,6 +224,7 @@ namespace DradaZa.DradaZaLib
         /// Only one dongle is used at a time. While currentDonglePort is set, this only checks that
         /// the port still exists and never starts a second dongle.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CheckPort()
         {               
             string? donglePort;
@@ -384,13 +386,17 @@ namespace DradaZa.DradaZaLib
         {
             switch (e.Mode)
             {
-                // Suspend calls only Close. Because Close clears currentDonglePort, Resume finds
-                // the dongle again and restarts the adapter.
+                // Suspend closes the adapter and reports the dongle gone, as a removal does.
+                // Because Close clears currentDonglePort, Resume finds the dongle again and
+                // restarts the adapter.
                 case PowerModes.Resume:
                     CheckPort();
                     break;
                 case PowerModes.Suspend:
                     Close();
+                    this.state = State.Disconnect;
+                    if (this.StateChanged != null)
+                        this.StateChanged(state);
                     break;
             }
         }
@@ -417,6 +423,7 @@ namespace DradaZa.DradaZaLib
                 arrival.Stop();
                 removal.Stop();
                 Close();
+                this.state = State.Disconnect;
 
                 started = false;
                 return true;
