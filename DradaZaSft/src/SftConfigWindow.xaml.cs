@@ -341,31 +341,31 @@ namespace DradaZa.Sft
 
             // Bit mask: G-force = 1, peak width = 2, kgf = 4. For example, G-force plus kgf gives
             // 1 | 4 = 5.
-            int calc = 0;
+            int mask = 0;
             if (GForceCheckBox.IsChecked == true)
             {
-                calc |= 1;
+                mask |= 1;
             }
 
             sftSettings.OutputGForce = GForceCheckBox.IsChecked.GetValueOrDefault();
 
             if (PeakWidthCheckBox.IsChecked == true)
             {
-                calc |= 2;
+                mask |= 2;
             }
 
             sftSettings.OutputPeakWidth = PeakWidthCheckBox.IsChecked.GetValueOrDefault();
 
             if (KgfCheckBox.IsChecked == true)
             {
-                calc |= 4;
+                mask |= 4;
             }
 
             sftSettings.OutputKgf = KgfCheckBox.IsChecked.GetValueOrDefault();
             sftSettings.Save();
 
-            Console.WriteLine(calc);
-            sftDevice.SetMeasurementMask(calc);
+            Console.WriteLine(mask);
+            sftDevice.SetMeasurementMask(mask);
         }
 
         private void SftConfigWindow_Loaded(object sender, RoutedEventArgs e)
@@ -505,7 +505,7 @@ namespace DradaZa.Sft
             }
         }
 
-        private void SftAdminWindow_Closed(object sender, EventArgs e)
+        private void SftManufacturerWindow_Closed(object sender, EventArgs e)
         {
             sftManufacturerWindow = null;
         }
@@ -605,7 +605,7 @@ namespace DradaZa.Sft
                     break;
                 case SftDevice.Response.Version:
                     firmwareVersionTextBlock.Dispatcher.BeginInvoke(delegate () {
-                        firmwareVersionTextBlock.Content = (response[0]);
+                        firmwareVersionTextBlock.Content = response[0];
                     });
                     break;
                 case SftDevice.Response.BatteryPercentage:
@@ -796,11 +796,11 @@ namespace DradaZa.Sft
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(delegate ()
                     {
                         // Only one manufacturer window exists at a time, and only for a right
-                        // password. SftAdminWindow_Closed clears the reference.
+                        // password. SftManufacturerWindow_Closed clears the reference.
                         if (sftManufacturerWindow == null && sftDevice.GetPasswordResult() == "1")
                         {
                             sftManufacturerWindow = new SftManufacturerWindow(sftDevice, this);
-                            sftManufacturerWindow.Closed += SftAdminWindow_Closed;
+                            sftManufacturerWindow.Closed += SftManufacturerWindow_Closed;
                             sftManufacturerWindow.Show();
                         }
                     });
@@ -1091,19 +1091,19 @@ namespace DradaZa.Sft
                 // is sent.
                 if (Keyboard.IsKeyDown(Key.LeftAlt) == true)
                 {
-                    Microsoft.Win32.OpenFileDialog f = new Microsoft.Win32.OpenFileDialog();
+                    Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
 
                     // Set filter for file extension
                     string currentFolder = Path.Combine(Environment.CurrentDirectory, "firmware\\sft");
-                    f.InitialDirectory = currentFolder;
-                    f.Filter = "firmware files|sft_*.zip";
+                    openFileDialog.InitialDirectory = currentFolder;
+                    openFileDialog.Filter = "firmware files|sft_*.zip";
 
                     // Display OpenFileDialog by calling ShowDialog method 
-                    Nullable<bool> result = f.ShowDialog();
+                    Nullable<bool> result = openFileDialog.ShowDialog();
 
                     if (result == true)
                     {
-                        sftDevice.CompleteDfu(viewModel.SelectedDeviceComboBoxItem.MacAddress, f.FileName);
+                        sftDevice.CompleteDfu(viewModel.SelectedDeviceComboBoxItem.MacAddress, openFileDialog.FileName);
                     }
                 }
                 else
@@ -1248,14 +1248,14 @@ namespace DradaZa.Sft
                 // Enter admin mode
                 if (GetSelectedDevices().Length > 0 && sftDevice.GetConnectionState() == ConnectionState.Connected)
                 {
-                    SftPasswordPrompt password = new SftPasswordPrompt();
+                    SftPasswordPrompt passwordPrompt = new SftPasswordPrompt();
 
-                    password.Owner = this;
+                    passwordPrompt.Owner = this;
 
-                    password.ShowDialog();
+                    passwordPrompt.ShowDialog();
 
                     // Sent as "PASS," followed by the entered text.
-                    sftDevice.SendGenericCommand(COMMAND_SEND_PASSWORD + password.GetEnteredPassword());
+                    sftDevice.SendGenericCommand(COMMAND_SEND_PASSWORD + passwordPrompt.GetEnteredPassword());
                 }
                 else
                 {
@@ -1314,24 +1314,24 @@ namespace DradaZa.Sft
 
         private void UpdateFirmwareMenuItem_Click(object sender, RoutedEventArgs e)
         {
-                System.Windows.Forms.DialogResult d = SolrivioMessageBox.Show(new SolrivioWindowWrapper(new WindowInteropHelper(this).Handle), "Are you sure you want to update the firmware?", "Firmware Update", MessageBoxButtons.YesNo);
+                System.Windows.Forms.DialogResult dialogResult = SolrivioMessageBox.Show(new SolrivioWindowWrapper(new WindowInteropHelper(this).Handle), "Are you sure you want to update the firmware?", "Firmware Update", MessageBoxButtons.YesNo);
 
-                if (d == System.Windows.Forms.DialogResult.Yes)
+                if (dialogResult == System.Windows.Forms.DialogResult.Yes)
                 {
-                    Microsoft.Win32.OpenFileDialog f = new Microsoft.Win32.OpenFileDialog();
+                    Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
 
                     // Set filter for file extension
                     string currentFolder = Path.Combine(Environment.CurrentDirectory, "firmware\\sft");
-                    f.InitialDirectory = currentFolder;
-                    f.Filter = "firmware files|sft_*.zip";
+                    openFileDialog.InitialDirectory = currentFolder;
+                    openFileDialog.Filter = "firmware files|sft_*.zip";
 
                     // Display OpenFileDialog by calling ShowDialog method 
-                    Nullable<bool> result = f.ShowDialog();
+                    Nullable<bool> result = openFileDialog.ShowDialog();
 
                     if (result == true)
                     {
                         GetSelectedDevices();
-                        sftDevice.StartDfu(f.FileName);
+                        sftDevice.StartDfu(openFileDialog.FileName);
                     }
                 }
         }
