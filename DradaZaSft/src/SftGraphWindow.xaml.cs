@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using WinForms = System.Windows.Forms;
-using DradaZaMain = DradaZa.DradaZaLib;
 using DradaZa.DradaZaLib;
 using System.Windows.Media.Animation;
 using System.Windows.Interop;
@@ -53,7 +52,7 @@ namespace DradaZa.Sft
             InitializeComponent();
             chart = this.FindName("MyWinformChart") as WinForms.DataVisualization.Charting.Chart;
 
-            SourceInitialized += LastMeasurementWindow_SourceInitialized;
+            SourceInitialized += SftGraphWindow_SourceInitialized;
             Loaded += SftGraphWindow_Loaded;
             Closed += SftGraphWindow_Closed;
         }
@@ -70,7 +69,7 @@ namespace DradaZa.Sft
             this.sftDevice.RawMeasurementReceived += this.SftDevice_RawMeasurementReceived;
             this.sftDevice.DisplayMeasurementReceived += this.SftDevice_DisplayMeasurementReceived;
             this.sftDevice.ErrorOccured += this.SftDevice_ErrorOccured;
-            this.sftDevice.RawSampleDataReceived += this.SftDevice_LastMeasurement;
+            this.sftDevice.RawSampleDataReceived += this.SftDevice_RawSampleDataReceived;
 
             var measurement = this.sftDevice.GetMeasurement();
             if (measurement != null)
@@ -166,7 +165,7 @@ namespace DradaZa.Sft
             this.sftDevice.RawMeasurementReceived -= this.SftDevice_RawMeasurementReceived;
             this.sftDevice.DisplayMeasurementReceived -= this.SftDevice_DisplayMeasurementReceived;
             this.sftDevice.ErrorOccured -= this.SftDevice_ErrorOccured;
-            this.sftDevice.RawSampleDataReceived -= this.SftDevice_LastMeasurement;
+            this.sftDevice.RawSampleDataReceived -= this.SftDevice_RawSampleDataReceived;
         }
 
         private void FindWidestPeak()
@@ -223,9 +222,9 @@ namespace DradaZa.Sft
         /// The samples are stored before the UI work is queued. The save buttons are enabled only
         /// once the first graph is drawn.
         /// </summary>
-        private void SftDevice_LastMeasurement(ushort[] adcValue)
+        private void SftDevice_RawSampleDataReceived(ushort[] adcValue)
         {
-            Global.GetLog().WriteLine("Download took: " + (DateTime.Now.Subtract(this.startTime).TotalSeconds).ToString());
+            Global.GetLog().WriteLine("Download took: " + DateTime.Now.Subtract(this.startTime).TotalSeconds.ToString());
             lastRawSampleData = adcValue;
             Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -260,16 +259,16 @@ namespace DradaZa.Sft
             }
         }
 
-        private void SftDevice_OnConnectionStateChanged(DradaZaMain.BluetoothDongle.ConnectionState connectionState)
+        private void SftDevice_OnConnectionStateChanged(BluetoothDongle.ConnectionState connectionState)
         {
             // After a reconnect the sample data is requested again so the graph catches up.
-            if (connectionState == DradaZaMain.BluetoothDongle.ConnectionState.Connected)
+            if (connectionState == BluetoothDongle.ConnectionState.Connected)
             {
                 this.sftDevice.ReadRawSampleData();
             }
         }
 
-        void LastMeasurementWindow_SourceInitialized(object? sender, EventArgs e)
+        void SftGraphWindow_SourceInitialized(object? sender, EventArgs e)
         {
             // turn off the window border minimize button.
             SolrivioWindowUtil.DisableMinimizeButton(this);
@@ -284,9 +283,9 @@ namespace DradaZa.Sft
         private float CalculateGForce(float gValue)
         {
             /* Do linear interpolation. */
-            if(this.calibrationPointOneRaw != (float)0.0)
+            if(this.calibrationPointOneRaw != 0f)
             {
-                if((gValue <= this.calibrationPointOneRaw) || (this.calibrationPointTwoRaw == (float)0.0))
+                if((gValue <= this.calibrationPointOneRaw) || (this.calibrationPointTwoRaw == 0f))
                 {
                     // Point one of 10 g at 2000 counts gives 0.005 g per count, so 1000 counts is
                     // 5 g. Negative counts, from samples above the floor, give negative g.
@@ -297,9 +296,9 @@ namespace DradaZa.Sft
                 }
             }
 
-            if (this.calibrationPointTwoRaw != (float)0.0)
+            if (this.calibrationPointTwoRaw != 0f)
             {
-                if ((gValue <= this.calibrationPointTwoRaw) || (this.calibrationPointThreeRaw == (float)0.0))
+                if ((gValue <= this.calibrationPointTwoRaw) || (this.calibrationPointThreeRaw == 0f))
                 {
                     // Points of 10 g at 2000 and 50 g at 8000 give 40/6000 g per count, so 5000
                     // counts is 10 + 3000 × 40/6000 = 30 g.
@@ -311,7 +310,7 @@ namespace DradaZa.Sft
                 }
             }
 
-            if (this.calibrationPointThreeRaw != (float)0.0)
+            if (this.calibrationPointThreeRaw != 0f)
             {
                 if (gValue <= this.calibrationPointThreeRaw)
                 {
@@ -333,7 +332,7 @@ namespace DradaZa.Sft
                 // Each redraw, including a unit switch, moves to the next of the three colours.
                 this.chart.Series["series"].Color = this.colours[this.coloursIndex];
                 this.coloursIndex++;
-                if(this.coloursIndex >= 3)
+                if(this.coloursIndex >= this.colours.Length)
                 {
                     this.coloursIndex = 0;
                 }
@@ -429,9 +428,9 @@ namespace DradaZa.Sft
                     }
                 }
             }
-            catch (Exception msg)
+            catch (Exception ex)
             {
-                SolrivioMessageBox.Show(new SolrivioWindowWrapper(new System.Windows.Interop.WindowInteropHelper(this).Handle), msg.Message);
+                SolrivioMessageBox.Show(new SolrivioWindowWrapper(new System.Windows.Interop.WindowInteropHelper(this).Handle), ex.Message);
             }
         }
 
@@ -515,9 +514,9 @@ namespace DradaZa.Sft
                     }
                 }
             }
-            catch (Exception msg)
+            catch (Exception ex)
             {
-                SolrivioMessageBox.Show(new SolrivioWindowWrapper(new System.Windows.Interop.WindowInteropHelper(this).Handle), msg.Message);
+                SolrivioMessageBox.Show(new SolrivioWindowWrapper(new System.Windows.Interop.WindowInteropHelper(this).Handle), ex.Message);
             }
         }
 

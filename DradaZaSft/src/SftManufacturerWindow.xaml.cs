@@ -63,7 +63,7 @@ namespace DradaZa.Sft
             // This mirrors the four subscriptions made in Loaded, so the shared device stops
             // calling into a closed window.
             sftDevice.ConnectionStateChanged -= SftDevice_ConnectionStateChanged;
-            sftDevice.RawSampleDataReceived -= SftDevice_OnLastMeasurement;
+            sftDevice.RawSampleDataReceived -= SftDevice_RawSampleDataReceived;
             sftDevice.ResponseReceived -= SftDevice_ResponseReceived;
             sftDevice.RawMeasurementReceived -= SftDevice_RawMeasurementReceived;
         }
@@ -88,7 +88,7 @@ namespace DradaZa.Sft
         private void SftManufacturerWindow_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             sftDevice.ConnectionStateChanged += SftDevice_ConnectionStateChanged;
-            sftDevice.RawSampleDataReceived += SftDevice_OnLastMeasurement;
+            sftDevice.RawSampleDataReceived += SftDevice_RawSampleDataReceived;
             sftDevice.ResponseReceived += SftDevice_ResponseReceived;
             sftDevice.RawMeasurementReceived += SftDevice_RawMeasurementReceived;
             LoadFromSft();
@@ -108,7 +108,7 @@ namespace DradaZa.Sft
             });
 
             // In go-forever mode exactly one handler restarts the test. This one does it when the
-            // graph window is closed, and SftDevice_OnLastMeasurement does it when the graph
+            // graph window is closed, and SftDevice_RawSampleDataReceived does it when the graph
             // window is open.
             if (sftConfigWindow.isGraphWindowOpen() == false && goForever == true)
             {
@@ -141,7 +141,7 @@ namespace DradaZa.Sft
                         // that is no number throws in the dispatcher callback, not in this handler.
                         float adcOffset = float.Parse(response[0], System.Globalization.CultureInfo.InvariantCulture);
                         adcOffset = 32767 - adcOffset;
-                        adcOffset = (float)(adcOffset/accelGain);
+                        adcOffset = adcOffset / accelGain;
 
 
                         AdcAverageLabel.Content = response[0] +" "+ adcOffset.ToString();
@@ -168,7 +168,7 @@ namespace DradaZa.Sft
                     this.Dispatcher.BeginInvoke(() =>
                     {
                         // This must match the "dd/MM/yy" text written by
-                        // UpdateCalibrationDateTextBox_Click. ParseExact throws FormatException on
+                        // UpdateCalibrationDateButton_Click. ParseExact throws FormatException on
                         // any other shape.
                         var dateTime = DateTime.ParseExact(response[0], "dd/MM/yy", new System.Globalization.CultureInfo("en-NZ"));
                         UpdateCalibrationDateDatePicker.SelectedDate = dateTime;
@@ -214,7 +214,7 @@ namespace DradaZa.Sft
             }
         }
 
-        private void SftDevice_OnLastMeasurement(ushort[] adcValue)
+        private void SftDevice_RawSampleDataReceived(ushort[] adcValue)
         {
 
             if (sftConfigWindow.isGraphWindowOpen() == true && goForever == true)
@@ -264,7 +264,7 @@ namespace DradaZa.Sft
             }
         }
 
-        private void UpdateCalibrationDateTextBox_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void UpdateCalibrationDateButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (UpdateCalibrationDateDatePicker.SelectedDate.HasValue)
             {
