@@ -145,14 +145,14 @@ public class SftDevice
         {
             GForce = gForce.ToString("F1");
             PeakWidth = peakWidth.ToString("F2");
-            var gkfF = gforceToKgf(gForce);
-            if (gkfF > MAXIMUM_KGF)
+            var kgf = gforceToKgf(gForce);
+            if (kgf > MAXIMUM_KGF)
             {
                 Kgf = "> " + MAXIMUM_KGF.ToString("F2");
             }
             else
             {
-                Kgf = gkfF.ToString("F2");
+                Kgf = kgf.ToString("F2");
             }
 
             Floor = floor;
@@ -422,17 +422,17 @@ public class SftDevice
         List<Measurement> measurements = new List<Measurement>();
         if (Util.IsBitSet(measurementMask, (int)MeasurementType.kgf))
         {
-            measurements.Add(new Measurement((measurement.Kgf), "kgf"));
+            measurements.Add(new Measurement(measurement.Kgf, "kgf"));
         }
 
         if (Util.IsBitSet(measurementMask, (int)MeasurementType.gForce))
         {
-            measurements.Add(new Measurement((measurement.GForce), "g-force"));
+            measurements.Add(new Measurement(measurement.GForce, "g-force"));
         }
 
         if (Util.IsBitSet(measurementMask, (int)MeasurementType.peakWidth))
         {
-            measurements.Add(new Measurement((measurement.PeakWidth), "ms"));
+            measurements.Add(new Measurement(measurement.PeakWidth, "ms"));
         }
 
 
@@ -506,8 +506,8 @@ public class SftDevice
         {
             if (ResponseReceived != null)
             {
-                string calibrationDate = response.Substring(COMMAND_READ_CHECK_DATE.Length + 1);
-                ResponseReceived.Invoke(Response.CheckDate, new string[] { calibrationDate });
+                string checkDate = response.Substring(COMMAND_READ_CHECK_DATE.Length + 1);
+                ResponseReceived.Invoke(Response.CheckDate, new string[] { checkDate });
             }
 
             return;
@@ -648,8 +648,8 @@ public class SftDevice
 
         if (CheckReadResponseCommand(response, COMMAND_READ_MCU_TEMPERATURE))
         {
-            string mcu_temp = response.Substring(COMMAND_READ_MCU_TEMPERATURE.Length + 1);
-            ResponseReceived?.Invoke(Response.McuTemperature, new string[] { mcu_temp });
+            string mcuTemperature = response.Substring(COMMAND_READ_MCU_TEMPERATURE.Length + 1);
+            ResponseReceived?.Invoke(Response.McuTemperature, new string[] { mcuTemperature });
         }
 
         if (CheckEventResponseCommand(response, RESPONSE_PASSWORD))
@@ -672,11 +672,11 @@ public class SftDevice
 
         if (CheckEventResponseCommand(response, RESPONSE_WARNING))
         {
-            string info = response.Substring(RESPONSE_WARNING.Length);
+            string warning = response.Substring(RESPONSE_WARNING.Length);
 
             if (ResponseReceived != null)
             {
-                ResponseReceived.Invoke(Response.WarningMessage, new string[] { info });
+                ResponseReceived.Invoke(Response.WarningMessage, new string[] { warning });
             }
 
             return;
@@ -766,7 +766,7 @@ public class SftDevice
                     measurements = response.Substring(COMMAND_READ_LAST_MEASUREMENT.Length + 1);
                 }
 
-                string[] measurement = (measurements).Split(new string[] { "|" },
+                string[] measurement = measurements.Split(new string[] { "|" },
                     StringSplitOptions.RemoveEmptyEntries);
                 float gForce = float.Parse(measurement[0], CultureInfo.InvariantCulture);
                 float peakWidth = float.Parse(measurement[1], CultureInfo.InvariantCulture);

@@ -125,47 +125,47 @@ namespace DradaZa.DradaZaLib
 
         // Imports
 
-        const string nordi_dll = "NordicBluetoothAdapter.dll";
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "StartAdapter", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        const string NordicDll = "NordicBluetoothAdapter.dll";
+        [DllImport(NordicDll, EntryPoint = "StartAdapter", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern int StartAdapter(string com_port);
 
-        [DllImport(nordi_dll, EntryPoint = "show_console", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "show_console", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern void show_console();
 
-        [DllImport(nordi_dll, EntryPoint = "StopAdapter", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "StopAdapter", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern int StopAdapter();
 
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "set_target_mac_address", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "set_target_mac_address", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern int set_target_mac_address([MarshalAs(UnmanagedType.LPArray, SizeConst = 6)] Byte[] mac_address);
 
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "remove_target_mac_address", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "remove_target_mac_address", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern int remove_target_mac_address([MarshalAs(UnmanagedType.LPArray, SizeConst = 6)] Byte[] mac_address);
         
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "get_connections", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "get_connections", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr get_connections();
 
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "get_connections_2", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "get_connections_2", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern void get_connections_2(ref connection_t[] connections);
         
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "send_string", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "send_string", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern UInt32 send_string([MarshalAs(UnmanagedType.LPArray, SizeConst = 6)] Byte[] mac_address, string message);
 
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "set_on_characteristic_read_callback", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "set_on_characteristic_read_callback", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern void set_on_characteristic_read_callback(NordicOnCharacteristicReadCallbackDelegate callback);
 
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "set_on_characteristic_changed_callback", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "set_on_characteristic_changed_callback", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern void set_on_characteristic_changed_callback(NordicOnCharacteristicChangedCallbackDelegate callback);
 
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "set_on_rssi_changed_callback", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "set_on_rssi_changed_callback", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern void set_on_rssi_changed_callback(NordicOnRssiChangedCallbackDelegate callback);
 
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "set_ble_adv_report_callback", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "set_ble_adv_report_callback", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern void set_ble_adv_report_callback(BLEAdvReportCallbackDelegate callback);
 
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "set_on_connection_state_changed_callback", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "set_on_connection_state_changed_callback", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern void set_on_connection_state_changed_callback(NordicOnConnectionStateChangedDelegate callback);
 
-        [DllImport("NordicBluetoothAdapter.dll", EntryPoint = "get_sd_version", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(NordicDll, EntryPoint = "get_sd_version", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
         private static extern UInt16 get_sd_version();
 
 
@@ -193,10 +193,10 @@ namespace DradaZa.DradaZaLib
 
             // Win32_DeviceChangeEvent fires for any device, with EventType 2 for arrival and 3 for
             // removal, so both handlers only call CheckPort, which filters by VID and PID.
-            WqlEventQuery q = new("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 2");
+            WqlEventQuery queryArrival = new("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 2");
             WqlEventQuery queryRemove = new("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 3");
 
-            arrival = new(q);
+            arrival = new(queryArrival);
             removal = new(queryRemove);
             // EventArrived is raised on a thread of the watcher, not the UI thread, so
             // StateChanged subscribers reached through CheckPort must marshal to the UI
