@@ -18,7 +18,7 @@ namespace DradaZa.Sft
         /// </summary>
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
-            bool isComboBoxItem = false;
+            bool isSelectionBox = false;
             
             // Check if this is being rendered in the ComboBox selection box
             FrameworkElement element = container as FrameworkElement;
@@ -27,11 +27,11 @@ namespace DradaZa.Sft
                 DependencyObject templatedParent = element.TemplatedParent;
                 if (templatedParent != null && templatedParent is ComboBox)
                 {
-                    isComboBoxItem = true;
+                    isSelectionBox = true;
                 }
             }
             
-            if (isComboBoxItem)
+            if (isSelectionBox)
             {
                 return SelectedItemTemplate;
             }

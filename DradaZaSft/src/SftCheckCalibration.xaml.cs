@@ -101,8 +101,8 @@ namespace DradaZa.Sft
         {
             if (label.Content != null && !label.Content.Equals(""))
             {
-                float tmp = float.Parse(label.Content.ToString());
-                if (tmp >= min && tmp <= max)
+                float value = float.Parse(label.Content.ToString());
+                if (value >= min && value <= max)
                 {
                     label.Background = Brushes.Transparent;
                     label.Foreground = Brushes.Green;
@@ -129,29 +129,29 @@ namespace DradaZa.Sft
             lowGTests.Clear();
             highGTests.Clear();
 
-            TwentyFirstLabel.Content = "";
-            TwentySecondLabel.Content = "";
-            TwentyThirdLabel.Content = "";
-            TwentyFourthLabel.Content = "";
-            TwentyFiveLabel.Content = "";
+            LowFirstLabel.Content = "";
+            LowSecondLabel.Content = "";
+            LowThirdLabel.Content = "";
+            LowFourthLabel.Content = "";
+            LowFifthLabel.Content = "";
 
-            FiftyFirstLabel.Content = "";
-            FiftySecondLabel.Content = "";
-            FiftyThirdLabel.Content = "";
-            FiftyFourthLabel.Content = "";
-            FiftyFiveLabel.Content = "";
+            HighFirstLabel.Content = "";
+            HighSecondLabel.Content = "";
+            HighThirdLabel.Content = "";
+            HighFourthLabel.Content = "";
+            HighFifthLabel.Content = "";
             
-            UpdateLabel(FiftyFirstLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
-            UpdateLabel(FiftySecondLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
-            UpdateLabel(FiftyThirdLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
-            UpdateLabel(FiftyFourthLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
-            UpdateLabel(FiftyFiveLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
+            UpdateLabel(HighFirstLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
+            UpdateLabel(HighSecondLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
+            UpdateLabel(HighThirdLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
+            UpdateLabel(HighFourthLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
+            UpdateLabel(HighFifthLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
 
-            UpdateLabel(TwentyFirstLabel, LOW_MINIMUM, LOW_MAXIMUM);
-            UpdateLabel(TwentySecondLabel, LOW_MINIMUM, LOW_MAXIMUM);
-            UpdateLabel(TwentyThirdLabel, LOW_MINIMUM, LOW_MAXIMUM);
-            UpdateLabel(TwentyFourthLabel, LOW_MINIMUM, LOW_MAXIMUM);
-            UpdateLabel(TwentyFiveLabel, LOW_MINIMUM, LOW_MAXIMUM);
+            UpdateLabel(LowFirstLabel, LOW_MINIMUM, LOW_MAXIMUM);
+            UpdateLabel(LowSecondLabel, LOW_MINIMUM, LOW_MAXIMUM);
+            UpdateLabel(LowThirdLabel, LOW_MINIMUM, LOW_MAXIMUM);
+            UpdateLabel(LowFourthLabel, LOW_MINIMUM, LOW_MAXIMUM);
+            UpdateLabel(LowFifthLabel, LOW_MINIMUM, LOW_MAXIMUM);
         }
 
         /// <summary>
@@ -167,31 +167,31 @@ namespace DradaZa.Sft
                 switch (i)
                 {
                     case 0:
-                        TwentyFirstLabel.Content = lowGTests[i];
+                        LowFirstLabel.Content = lowGTests[i];
                         break;
 
                     case 1:
-                        TwentySecondLabel.Content = lowGTests[i];
+                        LowSecondLabel.Content = lowGTests[i];
                         break;
 
                     case 2:
-                        TwentyThirdLabel.Content = lowGTests[i];
+                        LowThirdLabel.Content = lowGTests[i];
                         break;
 
                     case 3:
-                        TwentyFourthLabel.Content = lowGTests[i];
+                        LowFourthLabel.Content = lowGTests[i];
                         break;
 
                     case 4:
-                        TwentyFiveLabel.Content = lowGTests[i];
+                        LowFifthLabel.Content = lowGTests[i];
                         break;
                 }
             }
-            UpdateLabel(TwentyFirstLabel, LOW_MINIMUM, LOW_MAXIMUM);
-            UpdateLabel(TwentySecondLabel, LOW_MINIMUM, LOW_MAXIMUM);
-            UpdateLabel(TwentyThirdLabel, LOW_MINIMUM, LOW_MAXIMUM);
-            UpdateLabel(TwentyFourthLabel, LOW_MINIMUM, LOW_MAXIMUM);
-            UpdateLabel(TwentyFiveLabel, LOW_MINIMUM, LOW_MAXIMUM);
+            UpdateLabel(LowFirstLabel, LOW_MINIMUM, LOW_MAXIMUM);
+            UpdateLabel(LowSecondLabel, LOW_MINIMUM, LOW_MAXIMUM);
+            UpdateLabel(LowThirdLabel, LOW_MINIMUM, LOW_MAXIMUM);
+            UpdateLabel(LowFourthLabel, LOW_MINIMUM, LOW_MAXIMUM);
+            UpdateLabel(LowFifthLabel, LOW_MINIMUM, LOW_MAXIMUM);
 
             averageLow = 0;
             for (int i = 0; i < highGTests.Count; ++i)
@@ -201,46 +201,46 @@ namespace DradaZa.Sft
                 switch (i)
                 {
                     case 0:
-                        FiftyFirstLabel.Content = highGTests[i];
+                        HighFirstLabel.Content = highGTests[i];
                         break;
 
                     case 1:
-                        FiftySecondLabel.Content = highGTests[i];
+                        HighSecondLabel.Content = highGTests[i];
                         break;
 
                     case 2:
-                        FiftyThirdLabel.Content = highGTests[i];
+                        HighThirdLabel.Content = highGTests[i];
                         break;
 
                     case 3:
-                        FiftyFourthLabel.Content = highGTests[i];
+                        HighFourthLabel.Content = highGTests[i];
                         break;
 
                     case 4:
-                        FiftyFiveLabel.Content = highGTests[i];
+                        HighFifthLabel.Content = highGTests[i];
                         break;
                 }
             }
-            UpdateLabel(FiftyFirstLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
-            UpdateLabel(FiftySecondLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
-            UpdateLabel(FiftyThirdLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
-            UpdateLabel(FiftyFourthLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
-            UpdateLabel(FiftyFiveLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
+            UpdateLabel(HighFirstLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
+            UpdateLabel(HighSecondLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
+            UpdateLabel(HighThirdLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
+            UpdateLabel(HighFourthLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
+            UpdateLabel(HighFifthLabel, HIGH_MINIMUM, HIGH_MAXIMUM);
 
             // The verdict comes only when both columns hold five readings. All ten must fall
             // within their bands.
             if (lowGTests.Count == 5 && highGTests.Count == 5)
             {
                 int lowOk = 0;
-                foreach (float l in lowGTests)
+                foreach (float reading in lowGTests)
                 {
-                    if (l >= LOW_MINIMUM && l <= LOW_MAXIMUM) ++lowOk;
+                    if (reading >= LOW_MINIMUM && reading <= LOW_MAXIMUM) ++lowOk;
                 }
                 
                 int highOk = 0;
-                foreach (float l in highGTests)
+                foreach (float reading in highGTests)
                 {
-                    if (l >= HIGH_MINIMUM && l <= HIGH_MAXIMUM) ++highOk;
+                    if (reading >= HIGH_MINIMUM && reading <= HIGH_MAXIMUM) ++highOk;
                 }
 
                 if (lowOk == 5 && highOk == 5)
@@ -328,8 +328,8 @@ namespace DradaZa.Sft
 
         private class SftCheckCalibrationRow
         {
-            public string TwentyMeasurement { get; set; }
-            public string FiftyMeasurement { get; set; }
+            public string LowMeasurement { get; set; }
+            public string HighMeasurement { get; set; }
         }
     }
 }
