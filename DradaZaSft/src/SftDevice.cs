@@ -325,7 +325,7 @@ public class SftDevice
         return files[files.Length - 1];
     }
 
-    private bool StartDFU(string deviceType, string fileName)
+    private bool UpdateFirmware(string deviceType, string fileName)
     {
         if (deviceType == "SFT")
         {
@@ -354,7 +354,7 @@ public class SftDevice
     {
         Stop();
         bluetoothDongle.Stop();
-        var result = StartDFU("SFT", file);
+        var result = UpdateFirmware("SFT", file);
         if (ResponseReceived != null)
         {
             if (result)
@@ -705,7 +705,7 @@ public class SftDevice
                         Disconnect();
                         Stop();
                         bluetoothDongle.Stop();
-                        if (StartDFU("SFT", this.firmwareFile))
+                        if (UpdateFirmware("SFT", this.firmwareFile))
                         {
                             if (ResponseReceived != null)
                             {
